@@ -114,7 +114,7 @@ namespace UnityEngine
 
         internal bool InWorld => enabled && gameObject.activeInHierarchy;
 
-        public Bounds bounds => Physics.Hull(Shape.center, Shape.extents, transform.TransformPoint);
+        public Bounds bounds => Physics.Hull(Shape, transform.TransformPoint);
 
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
@@ -122,6 +122,10 @@ namespace UnityEngine
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
+            if (!InWorld)
+            {
+                return false;
+            }
             var b = bounds;
             var near = float.NegativeInfinity;
             var far = float.PositiveInfinity;
@@ -140,7 +144,7 @@ namespace UnityEngine
                 near = Mathf.Max(near, Mathf.Min(t1, t2));
                 far = Mathf.Min(far, Mathf.Max(t1, t2));
             }
-            if (!InWorld || near < 0f || near > far || near > maxDistance)
+            if (near < 0f || near > far || near > maxDistance)
             {
                 return false;
             }
@@ -196,14 +200,14 @@ namespace UnityEngine
     {
         internal static readonly List<Collider> World = new List<Collider>();
 
-        /// <summary>The world axis-aligned box around a box given by its centre and half extents.</summary>
-        internal static Bounds Hull(Vector3 center, Vector3 extents, Func<Vector3, Vector3> toWorld)
+        /// <summary>The world axis-aligned box around a local box carried into the world.</summary>
+        internal static Bounds Hull(Bounds local, Func<Vector3, Vector3> toWorld)
         {
             var min = Vector3.one * float.PositiveInfinity;
             var max = Vector3.one * float.NegativeInfinity;
             for (var i = 0; i < 8; i++)
             {
-                var corner = toWorld(center + Vector3.Scale(extents, new Vector3(i % 2 * 2 - 1, i / 2 % 2 * 2 - 1, i / 4 * 2 - 1)));
+                var corner = toWorld(local.center + Vector3.Scale(local.extents, new Vector3(i % 2 * 2 - 1, i / 2 % 2 * 2 - 1, i / 4 * 2 - 1)));
                 min = Vector3.Min(min, corner);
                 max = Vector3.Max(max, corner);
             }
@@ -216,7 +220,7 @@ namespace UnityEngine
         /// <summary>Takes the box's own axis-aligned hull; touching faces count.</summary>
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int layerMask)
         {
-            var box = Hull(Vector3.zero, halfExtents, p => center + orientation * p);
+            var box = Hull(new Bounds(Vector3.zero, halfExtents * 2f), p => center + orientation * p);
             var count = 0;
             foreach (var collider in InMask(layerMask))
             {
@@ -234,9 +238,10 @@ namespace UnityEngine
         {
             hitInfo = default;
             var found = false;
+            var ray = new Ray(origin, direction);
             foreach (var collider in InMask(layerMask))
             {
-                if (collider.Raycast(new Ray(origin, direction), out var hit, maxDistance) && (!found || hit.distance < hitInfo.distance))
+                if (collider.Raycast(ray, out var hit, maxDistance) && (!found || hit.distance < hitInfo.distance))
                 {
                     hitInfo = hit;
                     found = true;
